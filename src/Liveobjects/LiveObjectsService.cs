@@ -16,7 +16,7 @@ namespace flooding_simulator.Liveobjects
     /// </summary>
     public sealed class LiveObjectsService
     {
-        private static readonly string LIVEOBJECT_URL = "https://liveobjects.orange-business.com/api/v0/data/bulk";
+        private static readonly string LIVEOBJECT_URL = Environment.GetEnvironmentVariable("LIVEOBJECT_URL") ?? "https://liveobjects.orange-business.com/api/v0/data/bulk";
         private static readonly string LIVEOBJECT_APIKEY_HEADER_NAME = "X-API-KEY";
         private static readonly string LIVEOBJECT_APIKEY = "YOUR_API_KEY";
 
@@ -113,8 +113,7 @@ namespace flooding_simulator.Liveobjects
                 return;
             }
             readingsDictionary[stringId] = true;
-            // Deep clone because BuildDataObject later removes "model" from the stored value; the
-            // caller's object must stay untouched.
+            // Deep clone so the staged value does not change with the caller's object.
             bufferedReadingsQueue.Enqueue(new Reading(readerId, (JObject)value.DeepClone()));
         }
 
@@ -211,15 +210,16 @@ namespace flooding_simulator.Liveobjects
         }
 
         /// <summary>
-        /// Requires the reading value to contain "model"; it is moved out of the value to the top
-        /// level and also added as a tag.
+        /// Requires the reading value to contain "model"; it is moved out of a copy of the value to
+        /// the top level and also added as a tag, so a retried batch is built the same way.
         /// </summary>
         private JObject BuildDataObject(Reading reading)
         {
             JObject readingObject = new JObject();
 
             string model = reading.value[JSON_ATTRIBUTENAME_MODEL_KEY].ToString();
-            reading.value.Remove(JSON_ATTRIBUTENAME_MODEL_KEY);
+            JObject value = (JObject)reading.value.DeepClone();
+            value.Remove(JSON_ATTRIBUTENAME_MODEL_KEY);
 
             JObject location = new JObject();
             location.Add(JSON_ATTRIBUTENAME_PROVIDER_VALUE, null);
@@ -243,7 +243,7 @@ namespace flooding_simulator.Liveobjects
             // The stream id and source both derive from the reader id, so one reader maps to one
             // stream.
             readingObject.Add(JSON_ATTRIBUTENAME_STREAMID_KEY, JSON_ATTRIBUTENAME_STREAMID_VALUE + reading.readerId);
-            readingObject.Add(JSON_ATTRIBUTENAME_VALUE_KEY, reading.value);
+            readingObject.Add(JSON_ATTRIBUTENAME_VALUE_KEY, value);
             readingObject.Add(JSON_ATTRIBUTENAME_LOCATION_KEY, location);
             readingObject.Add(JSON_ATTRIBUTENAME_MODEL_KEY, model);
             readingObject.Add(JSON_ATTRIBUTENAME_METADATA_KEY, metaData);
