@@ -63,8 +63,9 @@ namespace flooding_simulator.Tests
             StringWriter output = new StringWriter();
             TextWriter stdout = Console.Out;
             Console.SetOut(output);
-            // Six seconds, one reader entering each second and staying to the end.
-            new SimulationManager(new SimulationConfiguration(6, 1.0, 6, 6, FilteringMethod.NONE)).RunSimulation();
+            // Five seconds, one reader entering each second and staying to the end; the stand-in radio
+            // sends at the second and fourth second, well before the final report.
+            new SimulationManager(new SimulationConfiguration(5, 1.0, 5, 5, FilteringMethod.NONE)).RunSimulation();
             string text = "";
             for (int wait = 0; wait < 300 && Regex.Matches(text, "Average upload delay").Count < 2; wait++)
             {

@@ -46,7 +46,7 @@ namespace flooding_simulator.Tests
         public void WholeRunEndsInFinalReport()
         {
             Assert.Contains("--> Reader Id: ", fixture.Report);
-            Assert.Equal(6, Total("Total readers"));
+            Assert.Equal(5, Total("Total readers"));
             Assert.True(Total("Total uploaded readings") > 0);
             Assert.True(Total("Total unknown readings") > 0);
             Assert.Equal(0, Total("Total filtered readings"));
