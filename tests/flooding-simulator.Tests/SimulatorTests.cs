@@ -77,11 +77,10 @@ namespace flooding_simulator.Tests
         [Fact]
         public void ProbabilityOneDropsEveryReadingAndZeroKeepsThem()
         {
-            ProbabilisticFilter.PROBABILITY = 1.0;
             Reader dropping = NewReader(FilteringMethod.PROB);
-            ProbabilisticFilter.PROBABILITY = 0;
             Reader keeping = NewReader(FilteringMethod.PROB);
 
+            // The probability is read at each reading, so it is set before each one.
             foreach (string line in new[] { IBEACON_01, UID_02 })
             {
                 ProbabilisticFilter.PROBABILITY = 1.0;
