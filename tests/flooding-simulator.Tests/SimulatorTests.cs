@@ -35,6 +35,17 @@ namespace flooding_simulator.Tests
             };
         }
 
+        /// <summary>
+        /// Hands the reader each advertisement decoded, as the scan service publishes it.
+        /// </summary>
+        private static void Receive(Reader reader, params string[] lines)
+        {
+            foreach (string line in lines)
+            {
+                reader.RecieveReading(BeaconScanService.Instance, DecodingTests.Process(line));
+            }
+        }
+
         private double Total(string label)
         {
             MatchCollection matches = Regex.Matches(fixture.Report, Regex.Escape(label) + ": (\\S+)");
@@ -64,10 +75,7 @@ namespace flooding_simulator.Tests
             ProbabilisticFilter.PROBABILITY = 0;
             Reader reader = NewReader(withProbabilisticFilter ? FilteringMethod.ALL : FilteringMethod.LIST);
 
-            reader.RecieveReading(BeaconScanService.Instance, DecodingTests.Process(IBEACON_01));
-            reader.RecieveReading(BeaconScanService.Instance, DecodingTests.Process(OBLE_LISTING_01));
-            reader.RecieveReading(BeaconScanService.Instance, DecodingTests.Process(IBEACON_01));
-            reader.RecieveReading(BeaconScanService.Instance, DecodingTests.Process(UID_02));
+            Receive(reader, IBEACON_01, OBLE_LISTING_01, IBEACON_01, UID_02);
 
             Assert.Equal(4, reader.RecievedReadingsCount);
             Assert.Equal(1, reader.FilteredReadingsCount);
@@ -84,9 +92,9 @@ namespace flooding_simulator.Tests
             foreach (string line in new[] { IBEACON_01, UID_02 })
             {
                 ProbabilisticFilter.PROBABILITY = 1.0;
-                dropping.RecieveReading(BeaconScanService.Instance, DecodingTests.Process(line));
+                Receive(dropping, line);
                 ProbabilisticFilter.PROBABILITY = 0;
-                keeping.RecieveReading(BeaconScanService.Instance, DecodingTests.Process(line));
+                Receive(keeping, line);
             }
 
             Assert.Equal(2, dropping.FilteredReadingsCount);
@@ -100,7 +108,7 @@ namespace flooding_simulator.Tests
         {
             Reader reader = NewReader(FilteringMethod.NONE);
 
-            reader.RecieveReading(BeaconScanService.Instance, DecodingTests.Process("AA:BB:CC:DD:EE:06 -70 020106"));
+            Receive(reader, "AA:BB:CC:DD:EE:06 -70 020106");
 
             Assert.Equal(1, reader.RecievedReadingsCount);
             Assert.Equal(1, reader.UnknownReadingsCount);
