@@ -23,7 +23,7 @@ namespace flooding_simulator.Tests
             Assert.Equal("01122334-4556-6778-899A-ABBCCDDEEFF0", (string)reading["typeValue"]);
             Assert.Equal(9989, (int)reading["major"]);
             Assert.Equal(10, (int)reading["minor"]);
-            Assert.Equal(163, (int)reading["calibratedRssi"]);
+            Assert.Equal(-93, (int)reading["calibratedRssi"]);
         }
 
         [Fact]

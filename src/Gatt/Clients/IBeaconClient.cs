@@ -84,9 +84,8 @@ namespace flooding_simulator.Gatt.Clients
             int subtype = dataSectionRawData[SUBTYPE_OFFSET];
 
 
-            // Read from a byte, so it lies in 0..255; a signed value such as A3 (-93) is stored as
-            // 163.
-            int calibratedRssi = dataSectionRawData[CALIBRATED_RSSI_OFFSET];
+            // A signed byte, so A3 is stored as -93.
+            int calibratedRssi = (sbyte)dataSectionRawData[CALIBRATED_RSSI_OFFSET];
             byte[] uuidRaw = new byte[UUID_SIZE];
 
             Array.Copy(

@@ -14,6 +14,8 @@ namespace flooding_simulator.Statistics.Collectors
     {
         private static volatile ReadingLossStatisticsCollector instance;
 
+        private static readonly object INSTANCE_LOCK = new object();
+
         private readonly ConcurrentDictionary<string, ReadingLossStatistics> readingLossStatisticsDictionary;
         private readonly ConcurrentDictionary<string, long> firstSeenDictionary;
         private readonly ConcurrentDictionary<string, long> firstUploadedDictionary;
@@ -35,11 +37,17 @@ namespace flooding_simulator.Statistics.Collectors
         {
             get
             {
-                // Lazy creation with no lock; two threads arriving together could each build an
-                // instance and subscribe twice.
+                // Lazy creation under a lock, so two threads arriving together build and subscribe
+                // one instance.
                 if (instance == null)
                 {
-                    instance = new ReadingLossStatisticsCollector();
+                    lock (INSTANCE_LOCK)
+                    {
+                        if (instance == null)
+                        {
+                            instance = new ReadingLossStatisticsCollector();
+                        }
+                    }
                 }
 
                 return instance;
@@ -61,12 +69,12 @@ namespace flooding_simulator.Statistics.Collectors
 
             if (!readingLossStatisticsDictionary.ContainsKey(readingUniqueId))
             {
-                readingLossStatisticsDictionary[readingUniqueId] = new ReadingLossStatistics();
+                readingLossStatisticsDictionary.TryAdd(readingUniqueId, new ReadingLossStatistics());
             }
             if (!firstSeenDictionary.ContainsKey(readingUniqueId))
             {
                 // Only the first sighting is kept; it is the start point for the upload delay.
-                firstSeenDictionary[readingUniqueId] = DateTimeOffset.Now.ToUnixTimeMilliseconds();
+                firstSeenDictionary.TryAdd(readingUniqueId, DateTimeOffset.Now.ToUnixTimeMilliseconds());
             }
             lastSeenDictionary[readingUniqueId] = DateTimeOffset.Now.ToUnixTimeMilliseconds();
 
@@ -90,11 +98,11 @@ namespace flooding_simulator.Statistics.Collectors
 
             if (!readingLossStatisticsDictionary.ContainsKey(readingUniqueId))
             {
-                readingLossStatisticsDictionary[readingUniqueId] = new ReadingLossStatistics();
+                readingLossStatisticsDictionary.TryAdd(readingUniqueId, new ReadingLossStatistics());
             }
             if (!firstUploadedDictionary.ContainsKey(readingUniqueId))
             {
-                firstUploadedDictionary[readingUniqueId] = DateTimeOffset.Now.ToUnixTimeMilliseconds();
+                firstUploadedDictionary.TryAdd(readingUniqueId, DateTimeOffset.Now.ToUnixTimeMilliseconds());
             }
 
             // The indexer returns a class instance, so ref increments the shared field and
@@ -120,7 +128,7 @@ namespace flooding_simulator.Statistics.Collectors
 
             if (!readingLossStatisticsDictionary.ContainsKey(readingUniqueId))
             {
-                readingLossStatisticsDictionary[readingUniqueId] = new ReadingLossStatistics();
+                readingLossStatisticsDictionary.TryAdd(readingUniqueId, new ReadingLossStatistics());
             }
 
             System.Threading.Interlocked.Increment(ref readingLossStatisticsDictionary[readingUniqueId].receivingReadersCount);
