@@ -26,9 +26,9 @@ namespace flooding_simulator.Ble
 
             watcher.Received += OnAdvertisementReceived;
 
-            watcher.Stopped += (TypedEventHandler<BluetoothLEAdvertisementWatcher, BluetoothLEAdvertisementWatcherStoppedEventArgs>)((BluetoothLEAdvertisementWatcher advertisementWatcher, BluetoothLEAdvertisementWatcherStoppedEventArgs stoppedEventArgs) => {
+            watcher.Stopped += (BluetoothLEAdvertisementWatcher advertisementWatcher, BluetoothLEAdvertisementWatcherStoppedEventArgs stoppedEventArgs) => {
                 Console.Error.WriteLine("BleScanService: watcher stopped");
-            });
+            };
 
             // A device is marked out of range after 5 s below the threshold. Received events are
             // sampled at most every 2 s per device.

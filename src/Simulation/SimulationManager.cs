@@ -55,7 +55,7 @@ namespace flooding_simulator.Simulation
         /// </summary>
         private void PrepareSimulationData()
         {
-            string processId = System.Diagnostics.Process.GetCurrentProcess().Id.ToString(); ;
+            string processId = System.Diagnostics.Process.GetCurrentProcess().Id.ToString();
 
             System.Console.Error.WriteLine("SimulationManager.PrepareSimulationData(): creating readers...");
             timelineEvents = new Dictionary<int, List<Action>>();
