@@ -15,7 +15,7 @@ namespace flooding_simulator.Utilities
             string macAddressHexString = macAddressUlong.ToString("X").ToUpper();
 
             // More than 12 hex digits would not fit in six bytes.
-            if (macAddressHexString.Length > 12)
+            if (macAddressHexString.Length > MAC_ADDRESS_SIZE)
             {
                 throw new ArgumentException("Invalid mac address ulong value");
             }
